@@ -24,9 +24,9 @@ namespace PelnoNo
     {
         /// <summary>
         /// Prefixed to every request path that does not start with "http", and to stream resource
-        /// URLs that start with "/".
+        /// URLs that start with "/". The QUALALIN_BASE_URL setting replaces it when set.
         /// </summary>
-        public const string BaseUrl = "https://qualalin.example";
+        public static readonly string BaseUrl = Setting("QUALALIN_BASE_URL", "https://qualalin.example");
         /// <summary>
         /// Sent with " (Desktop)" appended in the X-App-Version header, AppVersionLabel and the
         /// heartbeat payload, and as the version part of the User-Agent.
@@ -36,12 +36,21 @@ namespace PelnoNo
         // TV channel sources:
         // 1. M3U playlist  (primary)
         // 2. /api/tv/channels  (fallback)
-        private const string AndroidTvM3uUrl =
-            "https://raw.githubusercontent.com/example-iptv/BDIX-IPTV/main/IPTV-Playlist.m3u";
+        private static readonly string AndroidTvM3uUrl = Setting("QUALALIN_TV_M3U_URL",
+            "https://raw.githubusercontent.com/example-iptv/BDIX-IPTV/main/IPTV-Playlist.m3u");
 
         // Secondary live sports feed with direct stream URLs.
-        private const string WorldSportsJsonUrl =
-            "https://raw.githubusercontent.com/example-sports/Sportlink-Live/main/api/world-sports.json";
+        private static readonly string WorldSportsJsonUrl = Setting("QUALALIN_SPORTS_JSON_URL",
+            "https://raw.githubusercontent.com/example-sports/Sportlink-Live/main/api/world-sports.json");
+
+        /// <summary>
+        /// An environment setting, or the built-in address when it is not set.
+        /// </summary>
+        private static string Setting(string name, string def)
+        {
+            string v = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(v) ? def : v;
+        }
 
         /// <summary>
         /// The only HttpClient used, including for the external feeds, so the 20-second timeout and
@@ -132,6 +141,16 @@ namespace PelnoNo
         public string DeviceModel => _deviceModel;
         public string OsVersion => _osVersion;
         public string AppVersionLabel => $"{AppVersion} (Desktop)";
+
+        /// <summary>
+        /// The one HttpClient, handed out for downloads so they share its headers and handler.
+        /// </summary>
+        public HttpClient Http => _http;
+
+        /// <summary>
+        /// An HLS playlist is recognised by ".m3u8" anywhere in its URL, in any case.
+        /// </summary>
+        public static bool IsHlsUrl(string url) => url != null && url.IndexOf(".m3u8", StringComparison.OrdinalIgnoreCase) >= 0;
 
         /// <summary>
         /// Any path starting with "http" (which also matches "https") is used as-is; anything else
@@ -461,7 +480,7 @@ namespace PelnoNo
                     // keep an empty proxy.
                     string proxy = JsonHelper.Str(d, "proxyUrl", "");
                     if (string.IsNullOrEmpty(proxy) && url2.StartsWith("http"))
-                        proxy = "https://qualalin.example/fetch?source_url=" + Uri.EscapeDataString(url2);
+                        proxy = BaseUrl + "/fetch?source_url=" + Uri.EscapeDataString(url2);
 
                     // A missing resolution defaults to 720, labelled "720p". The "quality" text is
                     // used only when the resolution is 0 or negative.

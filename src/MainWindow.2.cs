@@ -122,61 +122,6 @@ namespace PelnoNo
         }
 
         /// <summary>
-        /// Called from click handlers, so it is async void. It shows the overlay and a loading line
-        /// at once, then awaits the fetch. The finished detail becomes the shared _activeDetail
-        /// that every later play or download action reads.
-        /// </summary>
-        private async void OpenDetailsModal(string detailPath, string subjectId, List<DubData>? preserveDubs = null)
-        {
-            _detailsOverlay!.Visibility = Visibility.Visible;
-            _detailsContent!.Children.Clear();
-
-            TextBlock loading = new TextBlock
-            {
-                Text = "Fetching streaming payload profile configs…",
-                FontSize = 14.5,
-                Foreground = BrushHex("#94A3B8"),
-                Margin = new Thickness(0, 20, 0, 20),
-                FontWeight = FontWeights.Medium
-            };
-            _detailsContent.Children.Add(loading);
-
-            // The detail path is preferred, and the subject id is the fallback. For example, a dub
-            // with an empty DetailPath and SubjectId "123" is fetched by "123".
-            string targetPath = !string.IsNullOrEmpty(detailPath) ? detailPath : subjectId;
-            var d = await _api.FetchDetailAsync(targetPath);
-
-            // When the fetch returns null, the loading line is swapped for an error message.
-            // _activeDetail keeps its previous value, and no render happens.
-            if (d == null)
-            {
-                _detailsContent.Children.Clear();
-                _detailsContent.Children.Add(new TextBlock
-                {
-                    Text = "Unable to load item profile configs. Please close and verify backend connection.",
-                    Foreground = Brushes.LightCoral,
-                    Margin = new Thickness(0, 20, 0, 20)
-                });
-                return;
-            }
-
-            // Preserve or apply fresh dubs
-            if (preserveDubs != null && preserveDubs.Count > 0)
-            {
-                // When a dub pill is switched, the version list from the title already shown is
-                // carried onto the new detail. The row of tabs then keeps the same set of versions
-                // whatever the newly fetched detail lists.
-                d.Dubs = preserveDubs;
-            }
-
-            // This must be assigned before rendering, because RenderDetailsModal and the play and
-            // download handlers all read _activeDetail rather than taking the detail as a
-            // parameter.
-            _activeDetail = d;
-            RenderDetailsModal();
-        }
-
-        /// <summary>
         /// Builds a small rounded label. Colours are hex strings passed to BrushHex, and the right
         /// and bottom margins space the chips when they wrap inside a WrapPanel.
         /// </summary>
@@ -535,58 +480,6 @@ namespace PelnoNo
         }
 
         /// <summary>
-        /// Collects playable resources for one episode. With several dubs, one request per dub runs
-        /// at the same time. The dub that is the title shown uses ResolveBestStreamAsync, and the
-        /// others use FetchResourcesAsync with their own SubjectId.
-        /// </summary>
-        private async Task<List<StreamResourceItem>> ResolveResourcesWithFallbackAsync(MediaDetail d, int se, int ep)
-        {
-            var resources = new List<StreamResourceItem>();
-
-            if (d.Dubs != null && d.Dubs.Count > 1)
-            {
-                var tasks = d.Dubs.Select(async dub =>
-                {
-                    // An empty SubjectId never takes the ResolveBestStreamAsync branch, so that
-                    // dub goes to FetchResourcesAsync with the empty id.
-                    var streams = (!string.IsNullOrEmpty(dub.SubjectId) && dub.SubjectId == d.SubjectId)
-                        ? await _api.ResolveBestStreamAsync(d.SubjectId, se, ep)
-                        : await _api.FetchResourcesAsync(dub.SubjectId, se, ep);
-
-                    var out_res = new List<StreamResourceItem>();
-                    if (streams != null)
-                    {
-                        foreach (var r in streams)
-                        {
-                            // This rewrites the Name on the returned item itself. For example, a
-                            // French dub turns "1080p" into "[French] 1080p", so the picker can
-                            // tell versions apart.
-                            r.Name = $"[{dub.Name}] {r.Name}";
-                            out_res.Add(r);
-                        }
-                    }
-                    // A null result from the API becomes an empty list, so that dub adds nothing
-                    // instead of failing the merge.
-                    return out_res;
-                }).ToArray();
-
-                // ToArray already started every request, so they run at the same time. WhenAll
-                // returns results in dub order, and it throws if any single request throws.
-                var allStreams = await Task.WhenAll(tasks);
-                foreach (var arr in allStreams) resources.AddRange(arr);
-            }
-            else
-            {
-                // With one or no dubs, only the primary title is resolved, and the names are left
-                // unprefixed.
-                var primaryResources = await _api.ResolveBestStreamAsync(d.SubjectId, se, ep);
-                if (primaryResources != null) resources.AddRange(primaryResources);
-            }
-
-            return resources;
-        }
-
-        /// <summary>
         /// The active detail is taken once into d, so the closures below keep working on this title
         /// even if _activeDetail changes before they run. All resolution happens inside the
         /// callback passed to CheckSponsorGate, so no request is made until that callback is
@@ -612,7 +505,7 @@ namespace PelnoNo
                 var options = new List<PickerOpt>();
 
                 // -- 1. Option Category: DIRECT MP4 RESOURCES --
-                var mp4Streams = resources.Where(r => string.IsNullOrEmpty(r.LicenseKey) && !QualalinApiService.IsHlsUrl(r.Url)).ToList();
+                var mp4Streams = resources.Where(r => string.IsNullOrEmpty(r.LicenseKey) && !ApiClient.IsHlsUrl(r.Url)).ToList();
                 // A direct MP4 source has no license key and a URL that IsHlsUrl rejects. At most
                 // 16 are listed. Size is shown in MB, so 734003200 bytes / 1048576 gives "(700.0
                 // MB)", and a size of 0 shows nothing.
@@ -621,7 +514,7 @@ namespace PelnoNo
                     var srcCopy = src;
                     options.Add(new PickerOpt
                     {
-                        Left = "🎬  " + srcCopy.Name + (srcCopy.Size > 0 ? $" ({(srcCopy.Size / (1024.0 * 1024.0)):F1} MB)" : ""),
+                        Left = "🎬  " + srcCopy.QualityLabel + (srcCopy.Size > 0 ? $" ({(srcCopy.Size / (1024.0 * 1024.0)):F1} MB)" : ""),
                         Right = "▶ Watch",
                         Action = () =>
                         {
@@ -633,7 +526,7 @@ namespace PelnoNo
                             {
                                 SeasonData? currSeason = d.Seasons.FirstOrDefault(s => s.SeasonNumber == se);
                                 List<int> epsList = currSeason?.Episodes ?? new List<int> { ep };
-                                _currentPlaylist = epsList.Select(eNum => new WatchlistItem
+                                _currentPlaylist = epsList.Select(eNum => new WatchHistoryEntry
                                 {
                                     SubjectId = d.SubjectId,
                                     DetailPath = d.DetailPath,
@@ -648,18 +541,18 @@ namespace PelnoNo
                             }
                             else
                             {
-                                _currentPlaylist = new List<WatchlistItem>();
+                                _currentPlaylist = new List<WatchHistoryEntry>();
                             }
                             // The playlist is assigned before playback starts, so
                             // StartDetailPlaying sees the list for this title rather than the
                             // previous one.
-                            StartDetailPlaying(d, se, ep, srcCopy.Url);
+                            StartDetailPlaying(d, se, ep, srcCopy.Url, resources);
                         }
                     });
                 }
 
                 // -- 2. Option Category: PREMIUM HLS / m3u8 RESOURCES --
-                var hlsStreams = resources.Where(r => !string.IsNullOrEmpty(r.LicenseKey) || QualalinApiService.IsHlsUrl(r.Url)).ToList();
+                var hlsStreams = resources.Where(r => !string.IsNullOrEmpty(r.LicenseKey) || ApiClient.IsHlsUrl(r.Url)).ToList();
                 // This filter is the exact complement of the MP4 filter, so each resource appears
                 // in one group only. At most 10 are listed, tagged [DRM] when a license key exists
                 // and [HLS] otherwise.
@@ -668,7 +561,7 @@ namespace PelnoNo
                     var hSrcCopy = hSrc;
                     options.Add(new PickerOpt
                     {
-                        Left = "⚡  " + hSrcCopy.Name + (string.IsNullOrEmpty(hSrcCopy.LicenseKey) ? " [HLS]" : " [DRM]"),
+                        Left = "⚡  " + hSrcCopy.QualityLabel + (string.IsNullOrEmpty(hSrcCopy.LicenseKey) ? " [HLS]" : " [DRM]"),
                         Right = "▶ Watch",
                         Action = () =>
                         {
@@ -676,7 +569,7 @@ namespace PelnoNo
                             {
                                 SeasonData? currSeason = d.Seasons.FirstOrDefault(s => s.SeasonNumber == se);
                                 List<int> epsList = currSeason?.Episodes ?? new List<int> { ep };
-                                _currentPlaylist = epsList.Select(eNum => new WatchlistItem
+                                _currentPlaylist = epsList.Select(eNum => new WatchHistoryEntry
                                 {
                                     SubjectId = d.SubjectId,
                                     DetailPath = d.DetailPath,
@@ -691,9 +584,9 @@ namespace PelnoNo
                             }
                             else
                             {
-                                _currentPlaylist = new List<WatchlistItem>();
+                                _currentPlaylist = new List<WatchHistoryEntry>();
                             }
-                            StartDetailPlaying(d, se, ep, hSrcCopy.Url);
+                            StartDetailPlaying(d, se, ep, hSrcCopy.Url, resources);
                         }
                     });
                 }
@@ -730,7 +623,7 @@ namespace PelnoNo
 
             // The MP4 filter is the same one play uses, so licensed and HLS sources are never
             // offered for download.
-            var mp4Streams = resources.Where(r => string.IsNullOrEmpty(r.LicenseKey) && !QualalinApiService.IsHlsUrl(r.Url)).ToList();
+            var mp4Streams = resources.Where(r => string.IsNullOrEmpty(r.LicenseKey) && !ApiClient.IsHlsUrl(r.Url)).ToList();
             if (mp4Streams.Count == 0)
             {
                 MessageBox.Show("Direct download unavailable. Only premium MP4 direct links can be downloaded.", "Download Unavailable", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -745,7 +638,7 @@ namespace PelnoNo
                 // its file name. Size is passed as the fallback total for progress.
                 options.Add(new PickerOpt
                 {
-                    Left = "🎬  " + srcCopy.Name,
+                    Left = "🎬  " + srcCopy.QualityLabel,
                     Right = "↓ Download",
                     Action = () => StartDownloadTask(d.Title, $"S{se} E{ep}", d.CoverUrl, srcCopy.Url, srcCopy.Size)
                 });
@@ -848,7 +741,7 @@ namespace PelnoNo
                             // The percentage is computed with integer division, so 5242880
                             // downloaded of 104857600 gives 5. A save happens only when the
                             // percentage rises by at least one whole point, which limits disk
-                            // writes to about one per percent.
+                            // writes and list refreshes to about one per percent.
                             int pct = (int)((downloaded * 100L) / totalBytes);
                             if (pct - lastPct >= 1 || pct >= 100)
                             {
@@ -858,29 +751,33 @@ namespace PelnoNo
                                     dl.Progress = pct;
                                     dl.TotalBytes = totalBytes;
                                     StateStore.Save(_state);
+                                    RefreshDownloadsUi();
                                 });
                             }
                         }
                     }
 
-                    // Once the stream ends, the download is marked complete at 100 whether or not
-                    // a total was ever known.
+                    // Once the stream ends, the download is marked "completed" at 100 whether or
+                    // not a total was ever known.
                     Dispatcher.Invoke(() =>
                     {
                         dl.Progress = 100;
-                        dl.Status = "complete";
+                        dl.Status = "completed";
                         StateStore.Save(_state);
+                        RefreshDownloadsUi();
                     });
                 }
                 catch (Exception ex)
                 {
                     // Any failure, including an HTTP error status, a network drop or a file error,
-                    // sets the status to "error", saves the state and shows the exception message
-                    // on the UI thread.
+                    // sets the status to "failed" with the exception message as its Error, saves
+                    // the state, refreshes the list and shows the message on the UI thread.
                     Dispatcher.Invoke(() =>
                     {
-                        dl.Status = "error";
+                        dl.Status = "failed";
+                        dl.Error = ex.Message;
                         StateStore.Save(_state);
+                        RefreshDownloadsUi();
                         MessageBox.Show($"Download failed: {ex.Message}", "Download Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     });
                 }
@@ -1024,7 +921,7 @@ namespace PelnoNo
             if (servers.Count == 1)
             {
                 var s = servers[0];
-                CheckSponsorGate("livetv", title, () => PlayUrlDirectly(title, s.Url, s.LicenseKey, s.Headers, showFull: true));
+                CheckSponsorGate("livetv", title, () => PlayUrlDirectly(title, s.Url, s.LicenseKey, s.Headers, isLive: true));
                 return;
             }
 
@@ -1038,7 +935,7 @@ namespace PelnoNo
                     Right = "▶ Watch",
                     Action = delegate
                     {
-                        CheckSponsorGate("livetv", title, () => PlayUrlDirectly(title, sCopy.Url, sCopy.LicenseKey, sCopy.Headers, showFull: true));
+                        CheckSponsorGate("livetv", title, () => PlayUrlDirectly(title, sCopy.Url, sCopy.LicenseKey, sCopy.Headers, isLive: true));
                     }
                 });
             }

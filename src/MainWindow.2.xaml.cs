@@ -288,9 +288,9 @@ namespace PelnoNo
 
         /// <summary>
         /// Switches the current title to another dubbed version. It shows a loading message,
-        /// resolves a slug for the dub, fetches that version's detail page through the current
-        /// proxy URL, replaces the shared playing state on the UI thread and reloads the player.
-        /// Every failure path ends in a toast rather than an exception.
+        /// resolves a detail path for the dub, fetches that version's detail, then its resources
+        /// and captions for the playing episode, replaces the shared playing state on the UI thread
+        /// and reloads the player. Every failure path ends in a toast rather than an exception.
         /// </summary>
         private async void SwitchPlayerDubAsync(DubData dub)
         {
@@ -325,9 +325,9 @@ namespace PelnoNo
                     }
                 });
 
-                string slugToUse = dub.Slug;
+                string slugToUse = dub.DetailPath;
                 
-                // If this dub doesn't have a cached slug, fall back to its parent dub's slug (search by dub name)
+                // If this dub has no detail path, fall back to its parent dub's path (search by dub name)
                 if (string.IsNullOrEmpty(slugToUse))
                 {
                     // Drops the first parenthesised part from the name to get the parent dub name.
@@ -348,13 +348,13 @@ namespace PelnoNo
                     if (_activeDetail != null && _activeDetail.Dubs != null)
                     {
                         // A dub matches on a case-insensitive name or on equal Normalize results.
-                        // A match without a slug leaves slugToUse empty, which leads to the "not
-                        // found" toast.
+                        // A match without a detail path leaves slugToUse empty, which leads to the
+                        // "not found" toast.
                         var match = _activeDetail.Dubs.FirstOrDefault(d => string.Equals(d.Name, parentDubName, StringComparison.OrdinalIgnoreCase) || 
                                                                            Normalize(d.Name) == Normalize(parentDubName));
-                        if (match != null && !string.IsNullOrEmpty(match.Slug))
+                        if (match != null && !string.IsNullOrEmpty(match.DetailPath))
                         {
-                            slugToUse = match.Slug;
+                            slugToUse = match.DetailPath;
                         }
                     }
                 }
@@ -365,38 +365,27 @@ namespace PelnoNo
                     return;
                 }
                 
-                Debug.WriteLine("[VERBOSE] SwitchPlayerDubAsync: name=" + dub.Name + ", slug=" + slugToUse);
-                var dPage = await _api.GetDetailAsync(_playingProxyUrl, slugToUse);
-                if (dPage == null || dPage.Detail == null)
+                Debug.WriteLine("[VERBOSE] SwitchPlayerDubAsync: name=" + dub.Name + ", path=" + slugToUse);
+                var dDetail = await _api.GetDetailAsync(slugToUse, dub.SubjectId);
+                // The dub's streams and captions are those of the episode that is playing. A dub
+                // with no detail or no stream fails with the toast.
+                var resources = dDetail == null ? new List<StreamResourceItem>() : await _api.GetResourcesAsync(dDetail.SubjectId, dDetail.DetailPath, _playingSeason, _playingEpisode);
+                if (resources.Count == 0)
                 {
                     await Dispatcher.InvokeAsync(() => ShowPlayerToast("Failed to fetch dubbed stream details."));
                     return;
                 }
-                
-                var ep = dPage.Detail.CurrentEpisode;
-                // Episode-level fields win when the page has a current episode; otherwise
-                // title-level fields are used. Resources and captions fall back to empty lists so
-                // later Count reads never see null.
-                string finalUrl = ep != null ? ep.VideoUrl : dPage.Detail.VideoUrl;
-                string finalProxy = ep != null ? ep.VideoProxyUrl : dPage.Detail.VideoProxyUrl;
-                var resources = ep != null && ep.Resources != null ? ep.Resources : (dPage.Detail.Resources ?? new List<StreamResourceItem>());
+                var captions = await _api.GetCaptionsAsync(dDetail.SubjectId, dDetail.DetailPath, _playingSeason, _playingEpisode);
                 
                 await Dispatcher.InvokeAsync(() => {
                     _playingResources = resources;
-                    _playingUrl = finalUrl;
-                    _playingProxyUrl = finalProxy;
-                    _playingLicenseKey = dPage.LicenseKey;
-                    _playingHeaders = dPage.Headers ?? new Dictionary<string, string>();
-                    _playingCaptions = ep != null && ep.Captions != null ? ep.Captions : (dPage.Detail.Captions ?? new List<CaptionTrackItem>());
+                    _playingLicenseKey = "";
+                    _playingCaptions = captions;
                     _selectedDub = dub;
                     
-                    // When resources exist, the first one overrides the page URL, so a dub switch
-                    // always starts at the first listed quality.
-                    if (resources.Count > 0)
-                    {
-                        _playingUrl = resources[0].Url;
-                        _playingProxyUrl = resources[0].ProxyUrl;
-                    }
+                    // A dub switch always starts at the first listed quality.
+                    _playingUrl = resources[0].Url;
+                    _playingProxyUrl = resources[0].ProxyUrl;
                     
                     if (_mpv != null)
                     {
@@ -537,10 +526,10 @@ namespace PelnoNo
 
         /// <summary>
         /// Order of work: reset the shared state, show the overlay and loading message, create the
-        /// player if needed, set the buttons, fetch series detail, then Initialize, LoadMedia and
-        /// PollTracks, set the buttons again, start the timers and send a heartbeat. The buttons
-        /// are set before the await so the overlay is correct at once, and set again afterwards so
-        /// the dub list fetched during the await is reflected.
+        /// player if needed, set the buttons, fetch series detail and the captions, then
+        /// Initialize, LoadMedia and PollTracks, set the buttons again, start the timers and send a
+        /// heartbeat. The buttons are set before the awaits so the overlay is correct at once, and
+        /// set again afterwards so the dub list and captions fetched meanwhile are reflected.
         /// </summary>
         private async void LaunchNativePlayer(string title, string url, string proxyUrl, string licenseKey, Dictionary<string, string> headers, List<StreamResourceItem> resources, string subjectId, string detailPath, int se, int ep, bool isSeries, bool isLive)
         {
@@ -550,12 +539,19 @@ namespace PelnoNo
             _playingLicenseKey = licenseKey;
             _playingHeaders = headers ?? new Dictionary<string, string>();
             _playingIsLive = isLive;
+            _playingSubjectId = subjectId;
+            _playingDetailPath = detailPath;
+            _playingSeason = se;
+            _playingEpisode = ep;
+            _playingIsSeries = isSeries;
             _playingResources = resources ?? new List<StreamResourceItem>();
             _playingCaptions = new List<CaptionTrackItem>();
             _selectedSubIdx = 0;
             _selectedAudioTrackId = 0;
             _selectedDub = null;
             
+            _playerTitleTxt.Text = _playingTitle;
+            _btnNextEp.Visibility = isSeries ? Visibility.Visible : Visibility.Collapsed;
             _playerOverlay.Visibility = Visibility.Visible;
             
             if (_sponsorOverlay != null)
@@ -571,7 +567,7 @@ namespace PelnoNo
             
             // The player object is created once and reused across launches; only CleanupPlayer
             // disposes it.
-            if (_mpv == null) _mpv = new MpvPlayer(_playerOverlay);
+            if (_mpv == null) _mpv = new MpvPlayer(_videoSurface.Handle);
             
             UpdatePlayerLanguageButtonState();
             UpdatePlayerSubtitleButtonState();
@@ -585,15 +581,12 @@ namespace PelnoNo
                     _activeDetail = null;
                     // Any failure here is swallowed, and playback goes on with _activeDetail left
                     // null, so no dub rows appear.
-                    var dp = await _api.GetDetailAsync(proxyUrl, subjectId, detailPath ?? "");
-                    if (dp != null && dp.Detail != null)
+                    var dp = await _api.GetDetailAsync(detailPath, subjectId);
+                    if (dp != null)
                     {
-                        _activeDetail = dp.Detail;
+                        _activeDetail = dp;
                         _activeDetail.CurrentSeason = se;
                         _activeDetail.CurrentEpisodeNumber = ep;
-                        // The episode's caption list is set to the same list object as
-                        // _playingCaptions, so both names refer to one list.
-                        if (dp.Detail.CurrentEpisode != null) dp.Detail.CurrentEpisode.Captions = _playingCaptions;
                         
                         if (_activeDetail.Dubs != null && _activeDetail.Dubs.Count > 0)
                         {
@@ -610,6 +603,8 @@ namespace PelnoNo
                 }
                 catch {}
             }
+            // GetCaptionsAsync swallows its own failures and gives an empty list.
+            if (!isLive) _playingCaptions = await _api.GetCaptionsAsync(subjectId, detailPath, se, ep);
             
             // Initialize runs on every launch, always before LoadMedia.
             _mpv.Initialize();
@@ -750,21 +745,16 @@ namespace PelnoNo
                 
                 var seasonInfo = _activeDetail.Seasons.FirstOrDefault(s => s.SeasonNumber == curS);
                 if (seasonInfo == null) return;
-                var epInfo = seasonInfo.Episodes.FirstOrDefault(ep => ep.Number == curE + 1);
-                if (epInfo == null) return;
+                if (!seasonInfo.Episodes.Contains(curE + 1)) return;
                 
                 // The episode number is updated before the relaunch; LaunchNativePlayer sets it
                 // again from its ep argument after fetching detail.
-                _activeDetail.CurrentEpisodeNumber = epInfo.Number;
+                _activeDetail.CurrentEpisodeNumber = curE + 1;
                 await Dispatcher.InvokeAsync(() => {
                     if (_mpv != null) _mpv.Stop();
-                    // The new title keeps only the text after the last colon, so "S1:E3 Show"
-                    // becomes "S1:E4 Show". The license key and headers are passed as null, and
-                    // isSeries is true, so the detail data is fetched again.
-                    LaunchNativePlayer("S" + curS + ":E" + (epInfo.Number) + " " + _playingTitle.Split(':').Last().Trim(), 
-                                      _activeDetail.VideoUrl, _activeDetail.VideoProxyUrl, null, 
-                                      null, _activeDetail.Resources, _activeDetail.SubjectId, _activeDetail.DetailPath, 
-                                      curS, epInfo.Number, true, false);
+                    // PlayEpisode resolves the next episode's streams and relaunches the player
+                    // through its sponsor gate.
+                    PlayEpisode(curS, curE + 1);
                 });
             }
             catch {}

@@ -112,27 +112,27 @@ namespace PelnoNo
             // genre is in place; the year and sort filters follow the same order.
             _filterGenre = val;
             _btnFilterGenre.Content = "Genre: " + val + " ▾";
-            await LoadExploreGridAsync(true);
+            await ReloadMoviesAsync(true);
         }
 
         private async void ApplyYearFilter(string val)
         {
             _filterYear = val;
             _btnFilterYear.Content = "Year: " + val + " ▾";
-            await LoadExploreGridAsync(true);
+            await ReloadMoviesAsync(true);
         }
 
         private async void ApplySortFilter(string val)
         {
             _filterSort = val;
             _btnFilterSort.Content = "Sort: " + val + " ▾";
-            await LoadExploreGridAsync(true);
+            await ReloadMoviesAsync(true);
         }
 
         private async void LoadMoreExplore()
         {
             // Passes false, unlike the filters and tab switch, which pass true.
-            await LoadExploreGridAsync(false);
+            await ReloadMoviesAsync(false);
         }
 
         private async void OpenMoviesScreen()
@@ -165,7 +165,7 @@ namespace PelnoNo
             else
             {
                 // Every non-home tab reloads the grid with true, even when it is already selected.
-                await LoadExploreGridAsync(true);
+                await ReloadMoviesAsync(true);
             }
         }
     }

@@ -128,7 +128,7 @@ namespace PelnoNo
                 if (details.Dubs != null && details.Dubs.Count > 0) {
                     // The final selection is the dub matching the shown SubjectId, else en-US,
                     // else the first dub.
-                    _selectedDub = details.Dubs.Find(x => x.SubjectId == details.SubjectId) ?? details.Dubs.Find(x => x.Lang == "en-US") ?? details.Dubs[0];
+                    _selectedDub = details.Dubs.Find(x => x.SubjectId == details.SubjectId) ?? details.Dubs.Find(x => x.Language == "en-US") ?? details.Dubs[0];
                 }
 
                 // If the previously chosen season is absent from this title, it falls back to the

@@ -1,11 +1,9 @@
 /*
  * Builds the movies-and-series home content and the live sports events screen as code-built WPF
  * trees. The spotlight, carousel rows and media cards all open the details modal with an item's
- * DetailPath and SubjectId. LoadExploreGridAsync renders home sections from a timed cache or a
- * fresh fetch. LoadEventsAsync scans fetched HTML for live matches, caches them under "events" and
- * redraws through RenderEventsGrid. The shared fields are _moviesScroll, _activeMoviesTab,
- * _sectionsCache, _eventsCache, _eventsWrap, _sportsFilter and _sportsChips, and BuildEventsScreen
- * must run before the events loaders because it creates _eventsWrap.
+ * DetailPath and SubjectId. The shared fields are _moviesScroll, _activeMoviesTab, _eventsWrap,
+ * _sportsFilter and _sportsChips, and BuildEventsScreen must run before the events loaders because
+ * it creates _eventsWrap.
  */
 using System;
 using System.Collections.Generic;
@@ -222,52 +220,6 @@ namespace PelnoNo
             return row;
         }
 
-        private async Task LoadExploreGridAsync(bool reset)
-        {
-            // Does nothing unless the studio mode is exactly "Movies & Series".
-            if (_studioMode != "Movies & Series") return;
-            
-            // A new ScrollViewer is stored in _moviesScroll, which is the viewer the carousel
-            // wheel handler scrolls.
-            var sc = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = null };
-            var innerPanel = new StackPanel { Margin = new Thickness(28, 18, 28, 18) };
-
-            // A reset starts a fresh panel showing three loaders. Otherwise the last StackPanel
-            // inside the previous _moviesScroll content is reused as the render target, and this
-            // read must happen before _moviesScroll is replaced below.
-            if (reset)
-            {
-                for (int i = 0; i < 3; i++) innerPanel.Children.Add(MakeLoader());
-            }
-            else
-            {
-                if (_moviesScroll != null && _moviesScroll.Content is StackPanel cp && cp.Children.Count > 0 && cp.Children[cp.Children.Count - 1] is StackPanel lastChild)
-                    innerPanel = lastChild;
-            }
-
-            sc.Content = innerPanel;
-            _moviesScroll = sc;
-
-            // Maps the tab to a kind: "series" gives 2, "movie" gives 1 and any other tab gives 0.
-            // The series tab therefore uses the key "explore:2:home".
-            var tabKind = _activeMoviesTab == "series" ? "2" : (_activeMoviesTab == "movie" ? "1" : "0");
-            string cacheKey = "explore:" + tabKind + ":home";
-
-            // The cache is checked only on reset, so a non-reset call always fetches.
-            if (reset && CacheFresh(_sectionsCache, cacheKey))
-            {
-                RenderHomePage(innerPanel, _sectionsCache[cacheKey].Data);
-            }
-            else
-            {
-                var sections = await FetchSectionsAsync(_activeMoviesTab);
-                // Only non-null results are cached, but RenderHomePage receives the result even
-                // when it is null.
-                if (sections != null) _sectionsCache[cacheKey] = new CacheEntry<List<HomeSectionItem>> { Data = sections, CachedAt = DateTime.Now };
-                RenderHomePage(innerPanel, sections);
-            }
-        }
-
         private Border BuildMediaCard(MediaItem item)
         {
             // The centred render origin makes the 1.03 hover scale grow evenly from the middle.
@@ -360,102 +312,13 @@ namespace PelnoNo
 
         private async void OpenEventsScreen()
         {
-            // Switches the studio mode and shows only the events screen.
-            _studioMode = "Live Sports Events";
-            _soloScreen.Visibility = Visibility.Collapsed;
-            _moviesScreen.Visibility = Visibility.Collapsed;
-            _eventsScreen.Visibility = Visibility.Visible;
+            // Shows only the events screen.
+            OpenScreen(_eventsScreen);
 
             // Loads only when the wrap is empty, as on the first open, and that load may be served
             // from the cache.
             if (_eventsWrap.Children.Count == 0) await LoadEventsAsync(false);
         }
 
-        private async Task LoadEventsAsync(bool force)
-        {
-            // Replaces whatever is shown with three loaders before the cache check or any fetch.
-            _eventsWrap.Children.Clear();
-            for (int i = 0; i < 3; i++) _eventsWrap.Children.Add(MakeLoader());
-
-            try
-            {
-                if (!force && CacheFresh(_eventsCache, "events"))
-                {
-                    RenderEventsGrid();
-                    return;
-                }
-
-                // The title query value is URL-encoded before being appended.
-                string safeTitle = WebUtility.UrlEncode("Live: Sports Stream");
-                string html = null;
-                // The backend is tried first, and any failure is swallowed so html stays null.
-                try { html = await FetchTextAsync(Backend() + "/api/live-events?title=" + safeTitle); } catch { }
-
-                // Falls back to the second source when the first returned nothing or its text has
-                // no "data-title" in any letter case.
-                if (html == null || !html.ToLower().Contains("data-title"))
-                {
-                    try { html = await FetchTextAsync("https://live-events.example/api/live-events?title=" + safeTitle); } catch { }
-                }
-
-                // When both sources fail, the method returns with the loaders still shown and the
-                // cache unchanged.
-                if (html == null) return;
-
-                var found = new List<SportMatch>();
-                int cursor = 0;
-
-                while (true)
-                {
-                    // Each pass finds the next data-title at or after the cursor, ignoring case,
-                    // and stops when none is left.
-                    int eventTagIdx = html.IndexOf("data-title=", cursor, StringComparison.OrdinalIgnoreCase);
-                    if (eventTagIdx < 0) break;
-
-                    // The live marker, category and link are each searched from the title position
-                    // onward.
-                    int isLiveIdx = html.IndexOf("data-shouldliveid=", eventTagIdx);
-                    int categoryIdx = html.IndexOf("data-eventcategory=", eventTagIdx);
-                    int hrefIdx = html.IndexOf("href=", eventTagIdx);
-
-                    // If any of the three is missing, the scan skips 100 characters past this
-                    // title and tries again.
-                    if (isLiveIdx < 0 || categoryIdx < 0 || hrefIdx < 0) { cursor = eventTagIdx + 100; continue; }
-
-                    var matchTitleRaw = AttrOf(html, eventTagIdx, "data-title");
-                    var categoryRaw = AttrOf(html, categoryIdx, "data-eventcategory");
-                    var hrefPath = AttrOf(html, hrefIdx, "href");
-
-                    // The event's scope ends at the next event__row marker, searched from 60
-                    // characters past the title, or 4000 characters past the title if no marker is
-                    // found. The slice runs from the href to that end, so an href at 500 and an
-                    // end at 1700 give a 1200-character slice.
-                    var rowEnd = NextIndex(html, "class=\"event__row\"", eventTagIdx + 60);
-                    if (rowEnd < 0) rowEnd = eventTagIdx + 4000;
-                    var scopeSlice = html.Substring(Math.Min(hrefIdx, html.Length - 1), rowEnd - hrefIdx);
-
-                    // Only rows containing "LIVE NOW" that also yield at least one stream link are
-                    // kept, so every stored match has Live set to true.
-                    bool matchLive = scopeSlice.Contains("LIVE NOW");
-                    if (matchLive)
-                    {
-                        var streamLinks = ExtractStreamLinks(scopeSlice);
-                        if (streamLinks.Count > 0)
-                        {
-                            // An empty category is stored as "Sports".
-                            found.Add(new SportMatch { Title = matchTitleRaw, Category = string.IsNullOrEmpty(categoryRaw) ? "Sports" : categoryRaw, Live = true, Streams = streamLinks, DetailPath = hrefPath });
-                        }
-                    }
-                    // Moving the cursor just past the href makes the next pass find the following
-                    // event.
-                    cursor = hrefIdx + 4;
-                }
-
-                // Even an empty result is cached with the current time before the grid is redrawn.
-                _eventsCache["events"] = new CacheEntry<List<SportMatch>> { Data = found, CachedAt = DateTime.Now };
-                RenderEventsGrid();
-            }
-            catch { }
-        }
     }
 }

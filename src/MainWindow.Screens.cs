@@ -3,8 +3,7 @@
  * Each Build method creates a Grid with a header row and a scrolling content row and stores its
  * key panels in fields. The matching Render or Refresh method later clears and refills those
  * panels from data held in fields such as _allSports, _allTv and _state, so a Build method must
- * run before its renderer. TV channels come from TvCache and are narrowed by a category chip and a
- * search box. Catalog search calls the api/search endpoint and reads the JSON by hand, and
+ * run before its renderer. TV channels are narrowed by a category chip and a search box, and
  * clicking a match or channel card passes its name and servers to OnPickLiveServers.
  */
 using System;
@@ -243,8 +242,7 @@ namespace PelnoNo
             searchBorder.Child = searchGrid;
             actions.Children.Add(searchBorder);
 
-            // Refresh passes true as force to TvCache.GetAsync, while opening the screen passes
-            // false.
+            // Refresh passes true as force to LoadTvAsync, while opening the screen passes false.
             actions.Children.Add(MakeDarkButton("↻ Refresh", async (_, __) => await LoadTvAsync(true)));
 
             grid.Children.Add(MakeSubHeader("LIVE TV CHANNELS", "Bangla, Sports, Movies, News & Entertainment", actions));
@@ -266,67 +264,13 @@ namespace PelnoNo
         }
 
         /// <summary>
-        /// async void so it can be called as a plain handler; the screen is built and added before
-        /// loading so the loading text has somewhere to appear.
+        /// async void so it can be called as a plain handler; the screen is shown before loading
+        /// so the loading text has somewhere to appear.
         /// </summary>
         private async void OpenLiveTvScreen()
         {
-            _screens.Children.Clear();
-            _screens.Children.Add(BuildTvScreen());
-            RefreshSidebar();
+            OpenScreen(_tvScreen);
             await LoadTvAsync(false);
-        }
-
-        /// <summary>
-        /// Shows a loading message, fetches channels, rebuilds the category chips and then renders
-        /// the grid; on failure the error text replaces the grid and _allTv keeps its earlier
-        /// value.
-        /// </summary>
-        private async Task LoadTvAsync(bool force)
-        {
-            _tvChannelsWrap.Children.Clear();
-            _tvChannelsWrap.Children.Add(new TextBlock { Text = "Loading channels...", Foreground = BrushHex("#64748B") });
-            try
-            {
-                // force comes from the caller: false when the screen opens, true from the Refresh
-                // button.
-                var res = await TvCache.GetAsync(GetHttp(), QualalinApi.BaseUrl, force);
-                _allTv = new System.Collections.Generic.List<TvChannelItem>(res.Channels);
-
-                _tvCatWrap.Children.Clear();
-                // Every load, including Refresh, resets the category to "All"; the search box text
-                // is kept and still applies.
-                _tvCategory = "All";
-                // Categories are listed in the order first seen, with "All" first; null or empty
-                // categories are skipped, so such channels show only under "All".
-                var cats = new System.Collections.Generic.List<string> { "All" };
-                foreach (var c in _allTv)
-                {
-                    // List.Contains is case-sensitive, so "Sports" and "sports" become two chips,
-                    // while RenderTvGrid matches categories ignoring case, so both chips show the
-                    // same channels.
-                    if (!string.IsNullOrEmpty(c.Category) && !cats.Contains(c.Category)) cats.Add(c.Category);
-                }
-                foreach (var c in cats)
-                {
-                    // Each chip's handler captures its own category c; it re-renders the grid
-                    // first and then restyles the chips so the chosen one looks selected.
-                    CreateChip(_tvCatWrap, c, () =>
-                    {
-                        _tvCategory = c;
-                        RenderTvGrid();
-                        RenderTvCatChips(cats);
-                    }, false);
-                }
-                // Marks "All" as selected right after the chips are created.
-                RenderTvCatChips(cats);
-                RenderTvGrid();
-            }
-            catch (Exception ex)
-            {
-                _tvChannelsWrap.Children.Clear();
-                _tvChannelsWrap.Children.Add(new TextBlock { Text = "\u26a0\ufe0f TV load failed: " + ex.Message, Foreground = BrushHex("#FF8A8A"), TextWrapping = TextWrapping.Wrap });
-            }
         }
 
         private void RenderTvCatChips(System.Collections.Generic.List<string> cats)
@@ -558,68 +502,6 @@ namespace PelnoNo
             grid.Children.Add(sv);
 
             return grid;
-        }
-
-        /// <summary>
-        /// Records the query in history, shows "Searching...", fetches api/search and replaces the
-        /// results with poster cards, a "No results found." line or an error line.
-        /// </summary>
-        private async Task ExecuteSearchAsync()
-        {
-            string q = (_searchBox.Text ?? "").Trim();
-            // A blank or all-space query returns early and changes neither history nor results.
-            if (q.Length == 0) return;
-            // History is saved before the request, so failed searches also appear as recent chips.
-            _state.AddRecentSearch(q);
-            StateStore.Save(_state);
-            RefreshRecentSearchUi();
-
-            _searchResultsWrap.Children.Clear();
-            _searchResultsWrap.Children.Add(new TextBlock { Text = "Searching...", Foreground = BrushHex("#64748B") });
-
-            try
-            {
-                // The query is escaped for the URL, e.g. "spider man" becomes "spider%20man". The
-                // status code isn't checked, so whatever body comes back is parsed.
-                var resp = await GetHttp().GetAsync(QualalinApi.BaseUrl + "/api/search?q=" + Uri.EscapeDataString(q));
-                // Reads raw bytes and decodes them as UTF-8 explicitly; MaxJsonLength is raised to
-                // int.MaxValue so large result bodies aren't rejected by size.
-                byte[] raw = await resp.Content.ReadAsByteArrayAsync();
-                var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                // The top level must be a JSON object; an array or other value makes this cast
-                // throw into the catch below.
-                var root = (System.Collections.Generic.Dictionary<string, object>)ser.DeserializeObject(System.Text.Encoding.UTF8.GetString(raw, 0, raw.Length));
-                // Rows come from "results" if that key exists, otherwise from "data"; if the
-                // chosen key isn't an array, rows is null and the screen shows "No results
-                // found.", with no retry on "data".
-                var rows = root.TryGetValue("results", out var r) ? r as System.Collections.ArrayList : root.TryGetValue("data", out var d) ? d as System.Collections.ArrayList : null;
-
-                _searchResultsWrap.Children.Clear();
-                var list = new System.Collections.Generic.List<CatalogItem>();
-                if (rows != null)
-                {
-                    // Each row must be a JSON object, as the foreach cast throws on any other
-                    // value.
-                    foreach (System.Collections.Generic.Dictionary<string, object> row in rows)
-                        list.Add(new CatalogItem(row));
-                }
-                if (list.Count == 0)
-                {
-                    _searchResultsWrap.Children.Add(new TextBlock { Text = "No results found.", Foreground = BrushHex("#64748B") });
-                    return;
-                }
-                foreach (var item in list)
-                {
-                    // local is captured so each poster opens its own item.
-                    var local = item;
-                    _searchResultsWrap.Children.Add(MakePosterCard(local, () => OpenDetails(local)));
-                }
-            }
-            catch (Exception ex)
-            {
-                _searchResultsWrap.Children.Clear();
-                _searchResultsWrap.Children.Add(new TextBlock { Text = "Search failed: " + ex.Message, Foreground = BrushHex("#FF8A8A") });
-            }
         }
 
         /// <summary>

@@ -120,6 +120,10 @@ namespace PelnoNo
         private TextBlock _accRefCount;
         private TextBox _claimInput;
         private TextBlock _claimStatus;
+        /// <summary>
+        /// Nothing sets it yet; while false, Sync VIP and Claim always ask the server.
+        /// </summary>
+        private bool _isOffline;
 
         // ── TIMERS ──
         private DispatcherTimer _clockTimer;
@@ -348,12 +352,12 @@ namespace PelnoNo
             _clockTimer.Tick += (s, ev) => UpdateClock();
             _clockTimer.Start();
 
-            // Smoke test waits 1 s, then hands control to RunSmokeTestAndExitAsync and skips all
-            // of the normal startup below.
+            // Smoke test waits 1 s, then hands control to RunSmokeTestAsync and skips all of the
+            // normal startup below.
             if (_smokeTest)
             {
                 await Task.Delay(1000);
-                await RunSmokeTestAndExitAsync();
+                await RunSmokeTestAsync();
                 return;
             }
 
@@ -366,10 +370,10 @@ namespace PelnoNo
             // direct-loading branch, which skips the remote VIP and ad fetches.
             if (_state.PartnerId.ToLower() == "local")
             {
-                LoadMoviesTab();
-                LoadEventsTab();
-                LoadTvTab();
-                LoadSearchRecent();
+                _ = LoadMoviesHomeAsync();
+                _ = LoadEventsAsync(false);
+                _ = LoadTvAsync(false);
+                RefreshRecentSearchUi();
             }
             else
             {
@@ -406,7 +410,7 @@ namespace PelnoNo
             {
                 if (_state.PartnerId.ToLower() == "local")
                 {
-                    LoadMoviesTab(); LoadEventsTab(); LoadTvTab(); LoadSearchRecent();
+                    _ = LoadMoviesHomeAsync(); _ = LoadEventsAsync(false); _ = LoadTvAsync(false); RefreshRecentSearchUi();
                 }
                 else
                 {
@@ -425,36 +429,20 @@ namespace PelnoNo
         }
 
         /// <summary>
-        /// Fetches the ready config and then the ad config in sequence. Any exception in either
-        /// fetch is swallowed, so the four content loads below always run, one after another, even
-        /// when the server is unreachable.
+        /// Syncs the VIP status, the ad config and the one-time notice through
+        /// CheckNoticeAndAccessAsync, which swallows each failure, so the four content loads below
+        /// always run, one after another, even when the server is unreachable.
         /// </summary>
         private async Task SyncAllConfigsAsync()
         {
-            try
-            {
-                var readyCfg = await _api.FetchReadyConfigAsync(_state.PartnerId);
-                if (readyCfg.Found)
-                {
-                    _vipStatus.IsVip = readyCfg.IsVip;
-                    _vipStatus.VipExpires = readyCfg.VipExpires;
-                    _vipStatus.VipPlan = readyCfg.VipPlan;
-                    _vipStatus.ReferCode = readyCfg.ReferCode;
-                    _vipStatus.InviteCount = readyCfg.InviteCount;
-                    _vipStatus.ActiveStreams = readyCfg.ActiveStreams;
-                }
-
-                var adCfg = await _api.FetchAdConfigAsync(_state.PartnerId);
-                if (adCfg != null) _adConfig = adCfg;
-            }
-            catch { }
+            await CheckNoticeAndAccessAsync();
 
             // Each load is awaited before the next starts, so tabs fill in a fixed order: movies,
             // events, TV and recent searches.
-            await LoadMoviesTabAsync();
-            await LoadEventsTabAsync();
-            await LoadTvTabAsync();
-            await LoadSearchRecentAsync();
+            await LoadMoviesHomeAsync();
+            await LoadEventsAsync(false);
+            await LoadTvAsync(false);
+            RefreshRecentSearchUi();
         }
 
         private void UpdateClock()

@@ -122,10 +122,8 @@ namespace PelnoNo
                 // When offline, no request is made and the panel is only redrawn from the cached
                 // status.
                 if (_isOffline) { UpdateVipUi(); return; }
-                var (vip, err) = await _api.FetchVipStatusAsync();
-                // A null result keeps the previous _vipStatus, so a failed sync never blanks the
-                // panel.
-                if (vip != null) _vipStatus = vip;
+                // A failed sync keeps the previous _vipStatus, so it never blanks the panel.
+                try { _vipStatus = await _api.SyncReferralAsync(); } catch { }
                 UpdateVipUi();
             });
             grid.Children.Add(MakeSubHeader("VIP PASS & ACCOUNT", "Ad-Free VIP status synced with QUALALIN Server", syncBtn));
@@ -194,7 +192,12 @@ namespace PelnoNo
                 // attempted and a red hint is shown instead.
                 if (_isOffline) { _claimStatus.Text = "Claiming requires internet."; _claimStatus.Foreground = BrushHex("#F87171"); return; }
                 _claimStatus.Text = "Verifying server...";
-                var (success, msg) = await _api.ClaimReferralAsync(code);
+                // The reply reads "OK:" or "ERR:" followed by the message; a failed request reads
+                // as an error with its own message.
+                string res;
+                try { res = await _api.ClaimReferralAsync(code); } catch (Exception ex) { res = "ERR:" + ex.Message; }
+                bool success = res.StartsWith("OK:");
+                string msg = success ? res.Substring(3) : res.Substring(4);
                 if (success)
                 {
                     _claimStatus.Text = msg;
@@ -202,8 +205,7 @@ namespace PelnoNo
                     _claimInput.Text = "";
                     // After a successful claim the VIP status is fetched again, so the badge, the
                     // days left and the hub button reflect the new grant.
-                    var (vip, _) = await _api.FetchVipStatusAsync();
-                    if (vip != null) _vipStatus = vip;
+                    try { _vipStatus = await _api.SyncReferralAsync(); } catch { }
                     UpdateVipUi();
                 }
                 else
@@ -555,7 +557,7 @@ namespace PelnoNo
                 if (e.Key == Key.Return)
                 {
                     // Index 0 opens movies, 1 opens events, and any other value opens live TV.
-                    if (_focusedHubIndex == 0) OpenMoviesBrowser();
+                    if (_focusedHubIndex == 0) OpenMoviesScreen();
                     else if (_focusedHubIndex == 1) OpenEventsScreen();
                     else OpenLiveTvScreen();
                     e.Handled = true;
