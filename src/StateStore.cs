@@ -36,7 +36,7 @@ namespace PelnoNo
             AppLocalState state = null;
             try
             {
-                if (File.Exists(StatePath)) state = new JavaScriptSerializer().Deserialize<AppLocalState>(File.ReadAllText(StatePath));
+                if (File.Exists(StatePath)) state = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<AppLocalState>(File.ReadAllText(StatePath));
             }
             catch { }
             state = state ?? new AppLocalState();
