@@ -34,8 +34,8 @@ namespace PelnoNo
         private readonly AppLocalState _state;
         private readonly ApiClient _api;
         /// <summary>
-        /// Overwritten field by field by SyncAllConfigsAsync only when the remote config reports
-        /// Found. Otherwise it keeps the defaults of a fresh VipStatus.
+        /// Replaced only by a successful referral sync. Otherwise it keeps the defaults of a fresh
+        /// VipStatus.
         /// </summary>
         private VipStatus _vipStatus = new VipStatus();
         /// <summary>
