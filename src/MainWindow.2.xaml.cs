@@ -526,7 +526,7 @@ namespace PelnoNo
 
         /// <summary>
         /// Order of work: reset the shared state, show the overlay and loading message, create the
-        /// player if needed, set the buttons, fetch series detail and the captions, then
+        /// player if needed, set the buttons, fetch series detail and a title's captions, then
         /// Initialize, LoadMedia and PollTracks, set the buttons again, start the timers and send a
         /// heartbeat. The buttons are set before the awaits so the overlay is correct at once, and
         /// set again afterwards so the dub list and captions fetched meanwhile are reflected.
@@ -604,7 +604,7 @@ namespace PelnoNo
                 catch {}
             }
             // GetCaptionsAsync swallows its own failures and gives an empty list.
-            if (!isLive) _playingCaptions = await _api.GetCaptionsAsync(subjectId, detailPath, se, ep);
+            if (!isLive && !string.IsNullOrEmpty(subjectId)) _playingCaptions = await _api.GetCaptionsAsync(subjectId, detailPath, se, ep);
             
             // Initialize runs on every launch, always before LoadMedia.
             _mpv.Initialize();

@@ -71,7 +71,7 @@ namespace PelnoNo
                 _sponsorLoadingTxt.Text = parts[2];
                 _sponsorLoadingTxt.Visibility = Visibility.Visible;
                 SetVideoSurfaceVisible(false);
-                var fill = new DoubleAnimation(0, overlay.ActualWidth, TimeSpan.FromSeconds(secs));
+                var fill = new DoubleAnimation(0, _rootGrid.ActualWidth, TimeSpan.FromSeconds(secs));
                 fill.Completed += (s2, ev2) =>
                 {
                     // A sponsor break that opened meanwhile keeps the overlay and the hidden video.
@@ -114,6 +114,7 @@ namespace PelnoNo
             _sponsorCard.Visibility = Visibility.Visible;
             _sponsorLoadingTxt.Visibility = Visibility.Collapsed;
             _sponsorOverlay.Visibility = Visibility.Visible;
+            if (_bufferPopup != null) _bufferPopup.IsOpen = false;
             SetVideoSurfaceVisible(false);
 
             _sponsorTimer?.Stop();

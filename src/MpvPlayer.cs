@@ -55,6 +55,8 @@ namespace PelnoNo
             _handle = mpv_create();
             if (_handle == IntPtr.Zero) throw new InvalidOperationException("libmpv could not create a player.");
             if (wid != IntPtr.Zero) mpv_set_option_string(_handle, Utf8("wid"), Utf8(wid.ToInt64().ToString(CultureInfo.InvariantCulture)));
+            // A finished file stays loaded, paused on its last frame with its duration.
+            mpv_set_option_string(_handle, Utf8("keep-open"), Utf8("yes"));
             Initialize();
         }
 

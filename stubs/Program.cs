@@ -198,7 +198,12 @@ app.MapGet("/api/ad/config", (HttpRequest r) =>
     foreach (var (name, p) in ad["placements"].AsObject()) p["url"] = $"{Base(r)}/sponsor?placement={name}";
     return ad;
 });
-app.MapGet("/api/app/popup", () => doc["popup"]);
+app.MapGet("/api/app/popup", (HttpRequest r) =>
+{
+    var popup = doc["popup"].DeepClone();
+    popup["action_url"] = Base(r) + "/sponsor";
+    return popup;
+});
 
 app.MapPost("/api/referral/sync", (JsonObject b) => new
 {

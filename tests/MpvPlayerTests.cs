@@ -1,7 +1,7 @@
 /*
  * Runs MpvPlayer against the real libmpv, headless: the self-test's pause sequence, and a short WAV
  * written by the test and served from 127.0.0.1, which must arrive with the given header, load,
- * report its length and audio track, seek and stop.
+ * report its length and audio track, seek, rest paused at its end and stop.
  */
 using System;
 using System.Collections.Generic;
@@ -72,6 +72,12 @@ namespace PelnoNo.Tests
                     player.SetPaused(true);
                     player.SeekAbsolute(3);
                     Assert.True(WaitFor(() => Math.Abs(player.GetTimePos() - 3) < 0.3));
+
+                    // Played to its end, the file stays loaded: paused, with its length.
+                    player.SetPaused(false);
+                    Assert.True(WaitFor(() => player.IsPaused()));
+                    Assert.InRange(player.GetDuration(), 3.9, 4.1);
+                    Assert.InRange(player.GetTimePos(), 3.5, 4.1);
                     player.Stop();
                     Assert.True(WaitFor(() => player.GetDuration() == 0));
                 }
