@@ -13,7 +13,7 @@ namespace PelnoNo
 {
     public static class JsonHelper
     {
-        private static JavaScriptSerializer NewSerializer() => new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        internal static JavaScriptSerializer NewSerializer() => new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         /// <summary>
         /// Parses a JSON object; any other top-level value gives null. Malformed JSON throws.

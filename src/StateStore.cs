@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using System.Web.Script.Serialization;
 
 namespace PelnoNo
 {
@@ -36,7 +35,7 @@ namespace PelnoNo
             AppLocalState state = null;
             try
             {
-                if (File.Exists(StatePath)) state = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<AppLocalState>(File.ReadAllText(StatePath));
+                if (File.Exists(StatePath)) state = JsonHelper.NewSerializer().Deserialize<AppLocalState>(File.ReadAllText(StatePath));
             }
             catch { }
             state = state ?? new AppLocalState();
