@@ -309,9 +309,10 @@ namespace PelnoNo
 
             // Primary Actions
             WrapPanel actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            // The start episode is the first entry of the first listed season, or 1 for movies and
-            // for empty seasons. For example, Seasons[0].Episodes = [3, 4, 5] gives 3.
-            int startEp = (isSeries && d.Seasons.Count > 0 && d.Seasons[0].Episodes.Count > 0) ? d.Seasons[0].Episodes[0] : 1;
+            // The start episode is the first entry of the selected season, or 1 for movies and
+            // for empty seasons. For example, Episodes = [3, 4, 5] gives 3.
+            SeasonData startSeason = isSeries ? d.Seasons.Find(s => s.SeasonNumber == _detailSeason) : null;
+            int startEp = (startSeason != null && startSeason.Episodes.Count > 0) ? startSeason.Episodes[0] : 1;
 
             // The label is fixed when the card is rendered, but the click lambda reads
             // _detailSeason when it runs. A season change re-renders the card, which keeps the two
@@ -634,13 +635,14 @@ namespace PelnoNo
             foreach (var src in mp4Streams.Take(20))
             {
                 var srcCopy = src;
-                // The quality text, such as "S1 E3", becomes the download's Quality and part of
-                // its file name. Size is passed as the fallback total for progress.
+                // The quality text, such as "S1 E3 720p", becomes the download's Quality and part
+                // of its file name, so each resolution gets its own file. Size is passed as the
+                // fallback total for progress.
                 options.Add(new PickerOpt
                 {
                     Left = "🎬  " + srcCopy.QualityLabel,
                     Right = "↓ Download",
-                    Action = () => StartDownloadTask(d.Title, $"S{se} E{ep}", d.CoverUrl, srcCopy.Url, srcCopy.Size)
+                    Action = () => StartDownloadTask(d.Title, $"S{se} E{ep} {srcCopy.QualityLabel}", d.CoverUrl, srcCopy.Url, srcCopy.Size)
                 });
             }
 

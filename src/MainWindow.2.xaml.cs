@@ -390,6 +390,9 @@ namespace PelnoNo
                     if (_mpv != null)
                     {
                         _mpv.LoadMedia(_playingUrl, _playingLicenseKey, _playingHeaders);
+                        // As with a quality switch, the poll timer seeks back to the captured
+                        // position once the new dub reports a duration.
+                        if (currentPos > 2) _pendingSeekSeconds = currentPos;
                         // Tracks are polled right after loading so the audio and subtitle menus
                         // reflect the new stream.
                         _mpv.PollTracks();
@@ -549,6 +552,9 @@ namespace PelnoNo
             _selectedSubIdx = 0;
             _selectedAudioTrackId = 0;
             _selectedDub = null;
+            // A launch for another title than the detail on record, such as an offline file, drops
+            // that detail, so the language menu does not list the previous title's dubs.
+            if (!isSeries && _activeDetail != null && _activeDetail.SubjectId != subjectId) _activeDetail = null;
             
             _playerTitleTxt.Text = _playingTitle;
             _btnNextEp.Visibility = isSeries ? Visibility.Visible : Visibility.Collapsed;

@@ -42,10 +42,9 @@ namespace PelnoNo
                 // simple substring checks on one string.
                 string hay = (ev.League + " " + ev.Title).ToLower();
                 if (_sportsFilter == "Live Now" && !ev.IsLive) continue;
-                // Matching is by substring, so any title containing "vs" or "test" passes, e.g.
-                // "Arsenal vs Chelsea" is kept under Cricket; an event can also pass both the
-                // Cricket and Football filters.
-                if (_sportsFilter == "Cricket" && !(hay.Contains("cricket") || hay.Contains("ipl") || hay.Contains("t20") || hay.Contains("odi") || hay.Contains("test") || hay.Contains("vs"))) continue;
+                // Matching is by substring, so any title containing "test" passes, and an event
+                // can also pass both the Cricket and Football filters.
+                if (_sportsFilter == "Cricket" && !(hay.Contains("cricket") || hay.Contains("ipl") || hay.Contains("t20") || hay.Contains("odi") || hay.Contains("test"))) continue;
                 if (_sportsFilter == "Football" && !(hay.Contains("football") || hay.Contains("soccer") || hay.Contains("epl") || hay.Contains("fc") || hay.Contains("uefa"))) continue;
 
                 // The hover and click handlers below capture evCopy, so each card keeps the event
