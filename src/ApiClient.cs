@@ -469,18 +469,18 @@ namespace PelnoNo
 
                     // The stream address comes from "url", else "resourceLink". Entries with
                     // neither are dropped.
-                    string url2 = JsonHelper.Str(d, "url", "");
-                    if (string.IsNullOrEmpty(url2)) url2 = JsonHelper.Str(d, "resourceLink", "");
-                    if (string.IsNullOrEmpty(url2)) continue;
+                    string streamUrl = JsonHelper.Str(d, "url", "");
+                    if (string.IsNullOrEmpty(streamUrl)) streamUrl = JsonHelper.Str(d, "resourceLink", "");
+                    if (string.IsNullOrEmpty(streamUrl)) continue;
                     // Relative links are made absolute against BaseUrl.
-                    if (url2.StartsWith("/")) url2 = BaseUrl + url2;
+                    if (streamUrl.StartsWith("/")) streamUrl = BaseUrl + streamUrl;
 
                     // When no proxyUrl is given, one is built for http(s) links by escaping the
                     // whole stream URL into the fetch endpoint's source_url parameter. Other links
                     // keep an empty proxy.
                     string proxy = JsonHelper.Str(d, "proxyUrl", "");
-                    if (string.IsNullOrEmpty(proxy) && url2.StartsWith("http"))
-                        proxy = BaseUrl + "/fetch?source_url=" + Uri.EscapeDataString(url2);
+                    if (string.IsNullOrEmpty(proxy) && streamUrl.StartsWith("http"))
+                        proxy = BaseUrl + "/fetch?source_url=" + Uri.EscapeDataString(streamUrl);
 
                     // A missing resolution defaults to 720, labelled "720p". The "quality" text is
                     // used only when the resolution is 0 or negative.
@@ -491,7 +491,7 @@ namespace PelnoNo
                         Resolution = res,
                         QualityLabel = res > 0 ? res + "p" : JsonHelper.Str(d, "quality", "HD"),
                         Size = JsonHelper.LongVal(d, "size", 0),
-                        Url = url2,
+                        Url = streamUrl,
                         ProxyUrl = proxy
                     });
                 }

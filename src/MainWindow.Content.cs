@@ -46,7 +46,7 @@ namespace PelnoNo
             // timer, so they all share one current slide.
             int curIdx = 0;
 
-            var wrR = new Border { Height = 278, CornerRadius = new CornerRadius(16), Margin = new Thickness(0, 0, 0, 24), BorderBrush = BrushHex("#28FFFFFF"), BorderThickness = new Thickness(1), Background = BrushHex("#080D19") };
+            var spotlight = new Border { Height = 278, CornerRadius = new CornerRadius(16), Margin = new Thickness(0, 0, 0, 24), BorderBrush = BrushHex("#28FFFFFF"), BorderThickness = new Thickness(1), Background = BrushHex("#080D19") };
             // The clip radius is 15 so the content sits just inside the border's 16 radius and 1px
             // stroke.
             var wrGrid = new Grid(); ImageLoader.ApplyRoundedClip(wrGrid, 15);
@@ -121,7 +121,7 @@ namespace PelnoNo
             wrInner.Children.Add(spotRightWrap);
 
             wrGrid.Children.Add(wrInner);
-            wrR.Child = wrGrid;
+            spotlight.Child = wrGrid;
 
             // Pushes the current item into the title, meta line, dots and both images. Calling it
             // is the only way a slide change becomes visible.
@@ -167,7 +167,7 @@ namespace PelnoNo
             };
             sliderTimer.Start();
 
-            return wrR;
+            return spotlight;
         }
 
         /// <summary>
@@ -253,8 +253,8 @@ namespace PelnoNo
             
             var metaRow = new StackPanel { Margin = new Thickness(10, 8, 10, 10) };
             metaRow.Children.Add(new TextBlock { Text = item.Title, FontSize = 12.5, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis });
-            var ySpan = new TextBlock { Text = $"{item.Year}  •  {(isSeries ? "Series" : "Movie")}", FontSize = 11, Foreground = BrushHex("#94A3B8"), Margin = new Thickness(0, 2, 0, 0) };
-            metaRow.Children.Add(ySpan);
+            var yearText = new TextBlock { Text = $"{item.Year}  •  {(isSeries ? "Series" : "Movie")}", FontSize = 11, Foreground = BrushHex("#94A3B8"), Margin = new Thickness(0, 2, 0, 0) };
+            metaRow.Children.Add(yearText);
             cInner.Children.Add(metaRow);
 
             wrCard.Child = cInner;

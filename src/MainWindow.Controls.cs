@@ -303,7 +303,7 @@ namespace PelnoNo
         private System.Windows.Controls.Border MakeSubHeader(string title, string sub, UIElement rightEl)
         {
             var border = new Border { Background = BrushHex("#060913"), BorderBrush = BrushHex("#12FFFFFF"), BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(24, 14, 24, 14) };
-            var grid = new DockPanel();
+            var dock = new DockPanel();
             // The right element is added first because DockPanel docks children in order. Had it
             // been added after the left stack, the last-child fill would have taken the whole
             // width.
@@ -312,7 +312,7 @@ namespace PelnoNo
                 var rightSp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
                 rightSp.Children.Add(rightEl);
                 DockPanel.SetDock(rightSp, Dock.Right);
-                grid.Children.Add(rightSp);
+                dock.Children.Add(rightSp);
             }
 
             var leftSp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -330,8 +330,8 @@ namespace PelnoNo
             textSp.Children.Add(new TextBlock { Text = sub, FontSize = 11.5, Foreground = BrushHex("#94A3B8"), TextTrimming = TextTrimming.CharacterEllipsis });
             leftSp.Children.Add(textSp);
 
-            grid.Children.Add(leftSp);
-            border.Child = grid;
+            dock.Children.Add(leftSp);
+            border.Child = dock;
             System.Windows.Controls.Grid.SetRow(border, 0);
             return border;
         }

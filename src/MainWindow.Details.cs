@@ -209,7 +209,7 @@ namespace PelnoNo
 
             // The title text is added before the image, so the loaded cover is drawn on top of it.
             // The same TextBlock is also passed to ImageLoader.Load.
-            TextBlock placeholderNx = new TextBlock
+            TextBlock posterPlaceholder = new TextBlock
             {
                 Text = d.Title,
                 FontSize = 14,
@@ -220,10 +220,10 @@ namespace PelnoNo
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(14)
             };
-            posterGrid.Children.Add(placeholderNx);
+            posterGrid.Children.Add(posterPlaceholder);
 
             Image posterImg = new Image { Stretch = Stretch.UniformToFill };
-            ImageLoader.Load(posterImg, d.CoverUrl, 260, placeholderNx);
+            ImageLoader.Load(posterImg, d.CoverUrl, 260, posterPlaceholder);
             posterGrid.Children.Add(posterImg);
 
             posterShell.Child = posterGrid;
@@ -297,10 +297,10 @@ namespace PelnoNo
                         // detail's path is used when the dub is the title shown. Otherwise the
                         // path is left empty, and OpenDetailsModal falls back to the dub's
                         // SubjectId.
-                        string ackPath = !string.IsNullOrEmpty(dubCopy.DetailPath) ? dubCopy.DetailPath : (dubCopy.SubjectId == d.SubjectId ? d.DetailPath : "");
+                        string dubPath = !string.IsNullOrEmpty(dubCopy.DetailPath) ? dubCopy.DetailPath : (dubCopy.SubjectId == d.SubjectId ? d.DetailPath : "");
                         // Passing the current dub list lets OpenDetailsModal keep the same tabs on
                         // the detail it fetches next.
-                        OpenDetailsModal(ackPath, dubCopy.SubjectId, d.Dubs);
+                        OpenDetailsModal(dubPath, dubCopy.SubjectId, d.Dubs);
                     };
                     dubWrap.Children.Add(pill);
                 }

@@ -129,7 +129,7 @@ namespace PelnoNo
                 var bottomRow = new DockPanel();
                 // Reads evCopy.Servers.Count, so every event must carry a non-null Servers list or
                 // building the grid throws.
-                var sc = new TextBlock
+                var serversText = new TextBlock
                 {
                     Text = evCopy.Servers.Count + " Server(s) Available",
                     FontSize = 11.5,
@@ -137,8 +137,8 @@ namespace PelnoNo
                     FontWeight = FontWeights.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                DockPanel.SetDock(sc, Dock.Left);
-                bottomRow.Children.Add(sc);
+                DockPanel.SetDock(serversText, Dock.Left);
+                bottomRow.Children.Add(serversText);
 
                 var watchPill = new Border
                 {
