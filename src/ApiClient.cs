@@ -580,8 +580,7 @@ namespace PelnoNo
             // 1. Primary QUALALIN source
             try
             {
-                string json = await GetStringAsync("/api/sports/live");
-                qualalinData = json;
+                qualalinData = await GetStringAsync("/api/sports/live");
             }
             catch { }
 

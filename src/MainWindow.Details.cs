@@ -491,7 +491,6 @@ namespace PelnoNo
             if (_activeDetail == null) return;
             var d = _activeDetail;
 
-            // Should we show the Sponsor/Wait timer gate FIRST?
             CheckSponsorGate("details", d.Title, async () =>
             {
                 var resources = await ResolveResourcesWithFallbackAsync(d, se, ep);

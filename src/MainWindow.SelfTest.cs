@@ -32,9 +32,8 @@ namespace PelnoNo
                 await LoadTvAsync(force: false);
                 // The cast in the message is sound: with children present, this throws only when
                 // the first child is a TextBlock whose text starts with "Error:".
-                if (_moviesHomeStack.Children.Count == 0 || (_moviesHomeStack.Children[0] is TextBlock tb && Convert.ToString(tb.Text).StartsWith("Error:")))
+                if (_moviesHomeStack.Children.Count == 0 || (_moviesHomeStack.Children[0] is TextBlock tb && tb.Text.StartsWith("Error:")))
                     throw new Exception("MoviesHome UI error: " + (_moviesHomeStack.Children.Count > 0 ? ((TextBlock)_moviesHomeStack.Children[0]).Text : "empty"));
-                var tv = _allTv;
                 var catalog = await _api.SearchCatalogAsync("Naruto Shippuden");
                 // Stays 0 unless the search hits, the first detail lists at least two dubs, and
                 // the second dub's detail loads, which sets it to 1.
@@ -58,7 +57,7 @@ namespace PelnoNo
                 // must register and the toggle must report and leave the player unpaused.
                 if (!p1 || p2 || p3)
                     throw new Exception($"Pause flag test failed: p1={p1} p2={p2} p3={p3}");
-                var result = $"NATIVE_SMOKE_OK hubCards={_hubCards.Count} sections={home.Count} liveTv={tv.Count} dubSwitch={dubTitles} pauseToggle=OK refCode={_vipStatus.ReferralCode} mpv=OK deviceId={_state.DeviceId}";
+                var result = $"NATIVE_SMOKE_OK hubCards={_hubCards.Count} sections={home.Count} liveTv={_allTv.Count} dubSwitch={dubTitles} pauseToggle=OK refCode={_vipStatus.ReferralCode} mpv=OK deviceId={_state.DeviceId}";
                 File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "smoke_result.txt"), result);
                 // Exit code 0 means success; the catch exits with 1 and writes the exception text.
                 Application.Current.Shutdown(0);
@@ -76,16 +75,14 @@ namespace PelnoNo
             // fetch, and on failure the previous _vipStatus or _adConfig stays.
             try
             {
-                var vip = await _api.SyncReferralAsync();
-                _vipStatus = vip;
+                _vipStatus = await _api.SyncReferralAsync();
                 UpdateVipUi();
             }
             catch { }
 
             try
             {
-                var ad = await _api.GetAdConfigAsync();
-                _adConfig = ad;
+                _adConfig = await _api.GetAdConfigAsync();
             }
             catch { }
 
